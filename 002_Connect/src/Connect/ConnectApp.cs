@@ -165,6 +165,7 @@ class ConnectForm : Form
     {
         if (pending.Count == 0) { Finish(0); return; }
         product = pending.Dequeue();
+        cancel.Visible = true;
         startSent = false;
         lastStatus = "";
         serviceWaitSince = DateTime.Now;
