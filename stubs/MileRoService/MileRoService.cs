@@ -44,9 +44,10 @@ static class MileRoService
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                     body = Json.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>
                            ?? new Dictionary<string, object>();
+                string call = request.HttpMethod + " " + request.Url.AbsolutePath;
                 int statusCode = 200;
-                object answer = Handle(request.HttpMethod + " " + request.Url.AbsolutePath, body, ref statusCode);
-                Console.WriteLine(request.HttpMethod + " " + request.Url.AbsolutePath + " -> " + statusCode + " " + Str(setup, "status"));
+                object answer = Handle(call, body, ref statusCode);
+                Console.WriteLine(call + " -> " + statusCode + " " + Str(setup, "status"));
 
                 byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(answer));
                 context.Response.StatusCode = statusCode;
