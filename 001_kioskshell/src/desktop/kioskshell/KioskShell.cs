@@ -5,7 +5,7 @@ using System.Threading;
 
 // Kiosk shell, run in the session in place of Explorer.
 //   * launch the path on the first non-empty line of
-//     %ProgramData%\PizzaBot\kiosk-target.txt ('#' = comment, whitespace trimmed)
+//     %ProgramData%\MileRo\kiosk-target.txt ('#' = comment, whitespace trimmed)
 //   * no runnable target -> fall back to explorer.exe so the machine stays usable
 //   * maintenance flag file -> stop launching, keep the session alive
 //   * the target exiting is normal; fast repeated exits are backed off
