@@ -82,7 +82,7 @@ class ConnectForm : Form
         panel.ColumnCount = 1;
         panel.Padding = new Padding(60, 40, 60, 40);
         panel.RowCount = 7;
-        for (int i = 0; i < 7; i++) panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        for (int i = 0; i < panel.RowCount; i++) panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         panel.RowStyles[6] = new RowStyle(SizeType.Percent, 100f);
 
         Style(title, 28f, FontStyle.Bold, Color.FromArgb(20, 22, 26), 70);
